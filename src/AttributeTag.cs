@@ -153,7 +153,7 @@ namespace SELVANO.VelveTo.DynamicWordReports {
                                     // the single-object path, which builds its own variable
                                     // dictionary.
                                     expressionArguments["value"] = attrVal;
-                                    attrVal = Convert.ToString(context.getExpressionEngine().evaluateExpression<object>(expression, null), CultureInfo.InvariantCulture);
+                                    attrVal = Convert.ToString(context.getExpressionEngine().evaluateExpression<object>(expression, expressionArguments), CultureInfo.InvariantCulture);
                                 }
                                 // Empty values, before or after the expression, are skipped, so
                                 // they add no blank entries or doubled separators.

@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using OpenXmlPowerTools;
 using SELVANO.VelveTo.DynamicWordReports.ChartTool;
 using SELVANO.VelveTo.ExpressionLanguage;
+using SELVANO.VelveTo.WebServicesExtensions;
 using ChartData = SELVANO.VelveTo.DynamicWordReports.ChartTool.ChartData;
 using ChartDataType = SELVANO.VelveTo.DynamicWordReports.ChartTool.ChartDataType;
 using ChartUpdater = SELVANO.VelveTo.DynamicWordReports.ChartTool.ChartUpdater;
@@ -114,14 +115,12 @@ namespace SELVANO.VelveTo.DynamicWordReports {
         }
 
 
-        private double[][] getValues(int categoryColumn, DataSet data) {
-            // One array per non-category column, in column order; null cells become NaN. For 5
-            // columns with the category at 0, that gives 4 series.
-            double[][] res = new double[data.columnsCount() - 1][];
+        private double[][] getValues(String[] seriesColumns, DataSet data) {
+            // One array per series column, in the order given; null cells become NaN.
+            double[][] res = new double[seriesColumns.Length][];
             int dataIndex = 0;
-            for (int col = 0; col < data.columnsCount(); col++) {
-                if (col == categoryColumn)
-                    continue;
+            foreach (String seriesColumn in seriesColumns) {
+                int col = data.getColumnNumber(seriesColumn);
                 res[dataIndex] = new double[data.rowsCount()];
                 for (int row = 0; row < data.rowsCount(); row++) {
                     object val = data.getCell(col, row);
@@ -293,8 +292,6 @@ namespace SELVANO.VelveTo.DynamicWordReports {
                     seriesColumns = convertToArrayOfStrings(seriesColumnsObject, "seriescolumns");
                 } else {
                     // Without seriescolumns, every column except the category becomes a series.
-                    // Series values always come from all other columns, whatever the names given
-                    // here.
                     seriesColumns = new string[data.columnsCount() - 1];
                     int col = 0;
                     for (int i = 0; i < data.columnsCount(); i++) {
@@ -321,7 +318,7 @@ namespace SELVANO.VelveTo.DynamicWordReports {
                 }
 
 
-                double[][] values = getValues(categoryColumn, data);
+                double[][] values = getValues(seriesColumns, data);
                 ChartDataType catType = getCategoryDataType(categoryColumn, data);
                 string[] categoryNames = getCategoryNames(categoryColumn, catType, data);
 

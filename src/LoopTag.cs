@@ -255,10 +255,7 @@ public class SourcesComparer : System.Collections.Generic.IComparer<OpenXmlPower
 		else if(compareValueB == null)
 			return 1;
 
-		// This check compares the types of the Source objects, not the types of the sort values.
-		// Two mismatched values therefore reach the typed comparison below, where a failing cast
-		// can throw instead.
-		if(a.GetType() != b.GetType())
+		if(compareValueA.GetType() != compareValueB.GetType())
 			throw new Exception("Found sort expressions which evaluated to different types \"" + compareValueA.GetType() + "\" and \"" + compareValueB.GetType() + "\"");
 
 		if(compareValueA is string)

@@ -32,7 +32,8 @@ public class ReportsettingsTag : TagBase
 			string contentdispositiontype = this.getParameterAsString("contentdispositiontype");
 
 			// set parameters
-			report.reportName = QPRWSECommonFunctions.removeInvalidFileNameChars(name);
+			if(name != null)
+				report.reportName = QPRWSECommonFunctions.removeInvalidFileNameChars(name);
 			report.updateFieldsOnOpen = updatefields;
 			report.dateFormat = dateformat;
 			report.contentDispositionType = contentdispositiontype;

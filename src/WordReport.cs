@@ -32,7 +32,72 @@ namespace SELVANO.VelveTo.DynamicWordReports
         public string wordFileExtension;
         public bool updateFieldsOnOpen;
         public string dateFormat;
-        
+
+        /* Load the template and process all its tags */
+        public WordReport(string reportPath, string qprTemplateId, ExpressionLanguage.DataFile templateData, Dictionary<string, object> parameters, DynamicWordReportsContext context)
+        {
+            this.reportPath = reportPath;
+            this.context = context;
+            string templateFileName = reportPath;
+            byte[] template;
+            if (templateData != null && templateData.size() > 0)
+                template = templateData.getData();
+            else if (!string.IsNullOrEmpty(qprTemplateId))
+            {
+                var binaryData = context.getWebServicesClient().getBinaryData(qprTemplateId);
+                if (binaryData == null)
+                    throw new ContextException("Object has no template data", "Template", qprTemplateId);
+                template = binaryData.Content;
+                templateFileName = binaryData.FileName;
+            }
+            else
+                template = context.getFileStore().getFileAsByteArray(reportPath);
+            memoryStream = new MemoryStream();
+            memoryStream.Write(template, 0, template.Length);
+            document = WordprocessingDocument.Open(memoryStream, true);
+            wordFileExtension = document.DocumentType == DocumentFormat.OpenXml.WordprocessingDocumentType.MacroEnabledDocument ? "docm" : "docx";
+
+            inputParameters = parameters ?? new Dictionary<string, object>();
+            parametersAndVariables = new Dictionary<string, object>();
+            reportName = Path.GetFileNameWithoutExtension(templateFileName ?? "");
+            dateFormat = "yyyy-MM-dd";
+            contentDispositionType = "attachment";
+            updateFieldsOnOpen = false;
+
+            // The functions of the expression language find the report in the context while its tags run
+            WordReport previousWordFile = context.currentWordFile;
+            context.currentWordFile = this;
+            try
+            {
+                readAndProcessTags(TagBase.TAG_TYPES_BEFORE_DIRECT_TAGS);
+                readAndProcessTags(TagBase.TAG_TYPES_AFTER_DIRECT_TAGS);
+            }
+            finally
+            {
+                context.currentWordFile = previousWordFile;
+            }
+            fixEmbeddedObjectIds();
+
+            if (updateFieldsOnOpen)
+            {
+                DocumentSettingsPart settingsPart = document.MainDocumentPart.DocumentSettingsPart ?? document.MainDocumentPart.AddNewPart<DocumentSettingsPart>();
+                if (settingsPart.Settings == null)
+                    settingsPart.Settings = new Settings();
+                settingsPart.Settings.RemoveAllChildren<UpdateFieldsOnOpen>();
+                settingsPart.Settings.AddChild(new UpdateFieldsOnOpen() { Val = true });
+            }
+
+            Body body = document.MainDocumentPart.Document.Body;
+            isReportEmpty = !body.Descendants<Text>().Any(t => t.Text != "") && !body.Descendants<Drawing>().Any() && !body.Descendants<Picture>().Any() && !body.Descendants<EmbeddedObject>().Any() && !body.Descendants<Table>().Any();
+
+            // Closing the package writes the finished report to the stream; it is then opened again for later changes
+            document.Dispose();
+            byte[] content = memoryStream.ToArray();
+            memoryStream = new MemoryStream();
+            memoryStream.Write(content, 0, content.Length);
+            document = WordprocessingDocument.Open(memoryStream, true);
+        }
+
         /* Get a list of all sequential text blocks from the given paragraph */
         private void getContinuousTextBlocks(string tagType = null)
         {
@@ -322,7 +387,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                 (lastTextElement).Text = lastTextElement.Text.Substring(0, subElemIndex);
                 if ((lastTextElement).Text.StartsWith(" ") || lastTextElement.Text.EndsWith(" "))
                 {
-                    textElement.SetAttribute(
+                    lastTextElement.SetAttribute(
                         new DocumentFormat.OpenXml.OpenXmlAttribute("xml:space", "http://www.w3.org/XML/1998/namespace", "preserve"));
                 }
                 getContinuousTextBlocks();

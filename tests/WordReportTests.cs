@@ -1,0 +1,138 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using SELVANO.VelveTo.DynamicWordReports;
+using SELVANO.VelveTo.ExpressionLanguage;
+using System;
+using System.Linq;
+using Xunit;
+using static DynamicWordReports.Tests.T;
+
+namespace DynamicWordReports.Tests
+{
+    public class WordReportTests
+    {
+        [Fact]
+        public void PlainTextComesThroughUnchanged()
+        {
+            Assert.Equal("Hello world\nSecond  line", Text(Docx("Hello world", "Second  line")));
+        }
+
+        [Fact]
+        public void ParameterTakesTheGivenValueOrTheDefaultAndConverts()
+        {
+            var template = Docx("<#parameter inputname=\"a\"><#par inputname=\"b\" defaultvalue=\"B\" outputname=\"c\"><#parameter inputname=\"n\" datatype=\"integer\">",
+                "<#exp value==\"[a] + '/' + [c] + '/' + ([n] + 1)\">");
+            Assert.Equal("A/B/42", Text(template, P("a", "A", "n", "41")));
+        }
+
+        [Fact]
+        public void ParameterRefusesMissingInvalidAndUnconvertibleValues()
+        {
+            Assert.Contains("Parameter \"a\" is not provided", Error(() => Run(Docx("<#parameter inputname=\"a\">"))));
+            Assert.Contains("provided value is not valid. Too small",
+                Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\" validation=\"value > 5\" validationmessage=\"Too small\">"), P("a", "3"))));
+            Assert.Contains("can not be converted to integer", Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\">"), P("a", "x"))));
+        }
+
+        [Fact]
+        public void VariableIsSetOnceAndReplacedInTextParameters()
+        {
+            Assert.Equal("x=6", Text(Docx("<#var name=\"v\" value==\"2 * 3\">", "<#exp value=\"x={{v}}\">")));
+            Assert.Contains("already contains a parameter or variable \"v\"",
+                Error(() => Run(Docx("<#var name=\"v\" value=\"1\"><#variable name=\"v\" value=\"2\">"))));
+        }
+
+        [Fact]
+        public void ReportSettingsSetNameDateFormatAndFieldUpdates()
+        {
+            var template = Docx("<#par inputname=\"d\"><#reportsettings name=\"Sales: 2024\" dateformat=\"dd.MM.yyyy\" updatefields=\"true\" contentdispositiontype=\"inline\">",
+                "<#exp value==\"[d]\">");
+            using (var report = Run(template, P("d", new DateTime(2024, 3, 5))))
+            {
+                Assert.Equal("Sales 2024", report.reportName);
+                Assert.Equal("inline", report.contentDispositionType);
+                Assert.Equal("05.03.2024", Text(report));
+                using (var document = Open(report))
+                    Assert.True(document.MainDocumentPart.DocumentSettingsPart.Settings.Elements<UpdateFieldsOnOpen>().Single().Val.Value);
+            }
+        }
+
+        [Fact]
+        public void ExpressionWritesValueLineBreaksAndStyle()
+        {
+            using (var report = Run(Docx(Styles, "<#par inputname=\"nl\"><#exp value==\"'a' + [nl] + 'b'\" style=\"strong\">", "<#expression value=\"T\" style=\"Heading 1\">"), P("nl", "\r\n")))
+            using (var document = Open(report))
+            {
+                var paragraphs = document.MainDocumentPart.Document.Body.Elements<Paragraph>().ToList();
+                var run = paragraphs[0].Elements<Run>().Single();
+                Assert.Equal(new[] { "a", "b" }, run.Elements<Text>().Select(t => t.Text));
+                Assert.Single(run.Elements<Break>());
+                Assert.Equal("Strong", run.RunProperties.RunStyle.Val.Value);
+                Assert.Equal("Heading1", paragraphs[1].ParagraphProperties.ParagraphStyleId.Val.Value);
+            }
+            Assert.Contains("Style \"nostyle\" was not found", Error(() => Run(Docx(Styles, "<#exp value=\"1\" style=\"nostyle\">"))));
+        }
+
+        [Fact]
+        public void VisibleFalseRemovesTheTag()
+        {
+            Assert.Equal("a  b", Text(Docx("a <#exp value=\"X\" visible==\"1 > 2\"> b", "<#exp value=\"Y\" visible=\"false\">")));
+        }
+
+        [Fact]
+        public void TagSplitOverRunsIsFoundAndSpacesAroundItKept()
+        {
+            using (var report = Run(Docx("before <#ex|p value==\"|1 + 1\"> after")))
+            {
+                Assert.Equal("before 2 after", Text(report));
+                using (var document = Open(report))
+                    Assert.All(document.MainDocumentPart.Document.Body.Descendants<Text>().Where(t => t.Text.Trim() != t.Text),
+                        t => Assert.Equal(SpaceProcessingModeValues.Preserve, t.Space.Value));
+            }
+        }
+
+        [Fact]
+        public void TagInHeaderIsProcessed()
+        {
+            var template = Docx(main =>
+            {
+                var header = main.AddNewPart<HeaderPart>();
+                header.Header = new Header(Paragraph("Page of <#exp value==\"reportname()\">"));
+                main.Document.Body.Append(new SectionProperties(new HeaderReference() { Type = HeaderFooterValues.Default, Id = main.GetIdOfPart(header) }));
+            }, "body");
+            using (var report = new WordReport("/folder/quarterly.docx", null, new DataFile(template), null, Context()))
+            using (var document = Open(report))
+                Assert.Equal("Page of quarterly", document.MainDocumentPart.HeaderParts.Single().Header.InnerText);
+        }
+
+        [Fact]
+        public void FunctionsOfTheReportWorkThroughTheEngine()
+        {
+            Save("sub.docx", Docx("<#parameter inputname=\"who\">Hi <#exp value==\"[who]\">"));
+            var template = Docx("<#var name=\"t\" value==\"reporttemplatedata('/sub.docx')\"><#var name=\"r\" value==\"dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))\">",
+                "<#exp value==\"reportname()\">", "<#subreport templatedata==\"[t]\" who=\"Al\">");
+            var context = Context();
+            using (var report = new WordReport("/main.docx", null, new DataFile(template), null, context))
+                Assert.Equal("main\nHi Al", Text(report));
+            Assert.True(context.loadedTemplates.ContainsKey("/sub.docx"));
+            var bytes = (byte[])context.getExpressionEngine().evaluateExpression<object>("dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))", null);
+            using (var document = Open(bytes))
+                Assert.Equal("Hi Bo", document.MainDocumentPart.Document.Body.InnerText);
+            Assert.Contains("takes 0 arguments, not 1", Error(() => Run(Docx("<#exp value==\"reportname(1)\">"))));
+        }
+
+        [Fact]
+        public void MissingTemplateGivesErrorNamingIt()
+        {
+            Assert.Contains("/nothere.docx", Error(() => new WordReport("/nothere.docx", null, null, null, Context())));
+        }
+
+        [Fact]
+        public void ExpressionErrorsNameTheExpressionOrTheTag()
+        {
+            Assert.Contains("Syntax error in expression \"1 +\"", Error(() => Run(Docx("<#exp value==\"1 +\">"))));
+            Assert.Contains("(Tag: <#exp value==\"[a]\">)", Error(() => Run(Docx("<#exp value==\"[a]\">"))));
+        }
+    }
+}
