@@ -31,8 +31,6 @@ namespace SELVANO.VelveTo.WebServicesExtensions
 
     public class SELVANOWebServicesExtensionsContext : IContextManager
     {
-        public const string MODEL_FILE_SETTING = "webservicesmodelfile";
-
         protected FileStore fileStore;
         private Dictionary<string, string> applicationSettings;
         private ExpressionEngine expressionEngine;
@@ -71,7 +69,7 @@ namespace SELVANO.VelveTo.WebServicesExtensions
         public SELVANOWebServicesClient getWebServicesClient()
         {
             if (webServicesClient == null)
-                webServicesClient = new SELVANOWebServicesClient(FileStore.getFullPath(getMandatoryApplicationSetting(MODEL_FILE_SETTING, "It names the model file that the web services answer from.")));
+                webServicesClient = new SELVANOWebServicesClient(this);
             return webServicesClient;
         }
 

@@ -18,13 +18,31 @@ namespace SELVANO.VelveTo.WebServicesExtensions
 {
     public class SELVANOWebServicesClient
     {
-        private string modelFolder;
-        private List<XElement> objects;
+        public const string MODEL_FILE_SETTING = "webservicesmodelfile";
 
-        public SELVANOWebServicesClient(string modelFile)
+        private IContextManager context;
+        private string modelFile;
+        private List<XElement> modelObjects;
+
+        public SELVANOWebServicesClient(IContextManager context)
         {
-            modelFolder = Path.GetDirectoryName(modelFile);
-            objects = XDocument.Load(modelFile).Root.Elements("object").ToList();
+            this.context = context;
+        }
+
+        /// <summary>
+        /// The model is read when it is first asked for.
+        /// </summary>
+        private List<XElement> objects
+        {
+            get
+            {
+                if (modelObjects == null)
+                {
+                    modelFile = FileStore.getFullPath(context.getMandatoryApplicationSetting(MODEL_FILE_SETTING, "It names the model file that the web services answer from."));
+                    modelObjects = XDocument.Load(modelFile).Root.Elements("object").ToList();
+                }
+                return modelObjects;
+            }
         }
 
         private XElement getObject(string id)
@@ -133,7 +151,7 @@ namespace SELVANO.VelveTo.WebServicesExtensions
             string file = (string)getObject(objectId).Attribute(fileAttribute);
             if (file == null)
                 return null;
-            return new BinaryData() { Content = File.ReadAllBytes(Path.Combine(modelFolder, file)), FileName = Path.GetFileName(file) };
+            return new BinaryData() { Content = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(modelFile), file)), FileName = Path.GetFileName(file) };
         }
 
         public BinaryData getGraph(string symbol, string options)
