@@ -99,7 +99,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                         ((Shape)imageData.Parent).Style = imageStyle;
                     }
                     //Since this is a replacement of existing OLE object, get the target embedded package with the same id as the old one and feed it with the enw data.
-                    filePart = (EmbeddedObjectPart)report.document.MainDocumentPart.GetPartById(oleObject.Id);
+                    filePart = report.document.MainDocumentPart.GetPartById(oleObject.Id);
                     if (filePart == null)
                         throw new Exception("Embedded package part with id \"" + oleObject.Id + "\" was not found");
                     imagePart = (ImagePart)report.document.MainDocumentPart.GetPartById(imageData.RelationshipId);

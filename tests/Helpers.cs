@@ -53,7 +53,7 @@ namespace DynamicWordReports.Tests
         }
 
         public static Paragraph Paragraph(string text) =>
-            new Paragraph(text.Split('|').Select(t => new Run(new Text(t) { Space = SpaceProcessingModeValues.Preserve })));
+            new Paragraph(text.Split('|').Select(t => new Run(t.Trim() == t ? new Text(t) : new Text(t) { Space = SpaceProcessingModeValues.Preserve })));
 
         public static void Styles(MainDocumentPart main) =>
             main.AddNewPart<StyleDefinitionsPart>().Styles = new Styles(

@@ -56,6 +56,7 @@ namespace DynamicWordReports.Tests
                 using (var document = Open(report))
                     Assert.True(document.MainDocumentPart.DocumentSettingsPart.Settings.Elements<UpdateFieldsOnOpen>().Single().Val.Value);
             }
+            Assert.Equal("report", Text(Docx("<#reportsettings dateformat=\"yyyy\"><#exp value==\"reportname()\">")));
         }
 
         [Fact]
@@ -83,12 +84,15 @@ namespace DynamicWordReports.Tests
         [Fact]
         public void TagSplitOverRunsIsFoundAndSpacesAroundItKept()
         {
-            using (var report = Run(Docx("before <#ex|p value==\"|1 + 1\"> after")))
+            using (var report = Run(Docx("before |<#ex|p value==\"|1 + 1\"| > after")))
             {
                 Assert.Equal("before 2 after", Text(report));
                 using (var document = Open(report))
-                    Assert.All(document.MainDocumentPart.Document.Body.Descendants<Text>().Where(t => t.Text.Trim() != t.Text),
-                        t => Assert.Equal(SpaceProcessingModeValues.Preserve, t.Space.Value));
+                {
+                    var texts = document.MainDocumentPart.Document.Body.Descendants<Text>().ToList();
+                    Assert.All(texts.Where(t => t.Text.Trim() != t.Text), t => Assert.Equal(SpaceProcessingModeValues.Preserve, t.Space.Value));
+                    Assert.Null(texts.Single(t => t.Text == "2").Space);
+                }
             }
         }
 
