@@ -33,8 +33,10 @@ namespace DynamicWordReports.Tests
         }
 
         [Fact]
-        public void LoopFiltersSortsAndWritesNothingForAnEmptyList()
+        public void LoopFiltersSortsAndLeavesEmptyRowsOut()
         {
+            Save("shown.docx", Docx("<#par inputname=\"item\"><#exp value==\"[item]\" visible==\"[item] <> 'b'\">"));
+            Assert.Equal("a\nc", Text(Docx("<#loop list==\"Array('a','b','c')\" loopparameter=\"item\" template=\"shown.docx\">")));
             Assert.Equal("Row 1: a\nRow 2: c", Text(Docx("<#loop list==\"Array('a','b','c')\" loopparameter=\"item\" filter=\"[item] <> 'b'\" template=\"row.docx\">")));
             Assert.Equal("Row 3: a\nRow 1: b\nRow 2: c", Text(Docx("<#loop list==\"Array('b','c','a')\" loopparameter=\"item\" sortvalue=\"[item]\" template=\"row.docx\">")));
             Assert.Equal("A\nB", Text(Docx("A", "<#loop list==\"Array('')\" loopparameter=\"item\" template=\"row.docx\">", "B")));

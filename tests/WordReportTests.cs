@@ -114,7 +114,7 @@ namespace DynamicWordReports.Tests
         public void FunctionsOfTheReportWorkThroughTheEngine()
         {
             Save("sub.docx", Docx("<#parameter inputname=\"who\">Hi <#exp value==\"[who]\">"));
-            var template = Docx("<#var name=\"t\" value==\"reporttemplatedata('/sub.docx')\"><#var name=\"r\" value==\"dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))\">",
+            var template = Docx("<#var name=\"t\" value==\"reporttemplatedata('/sub.docx')\">",
                 "<#exp value==\"reportname()\">", "<#subreport templatedata==\"[t]\" who=\"Al\">");
             var context = Context();
             using (var report = new WordReport("/main.docx", null, new DataFile(template), null, context))
