@@ -97,7 +97,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
             memoryStream.Write(content, 0, content.Length);
             document = WordprocessingDocument.Open(memoryStream, true);
         }
-
+        
         /* Get a list of all sequential text blocks from the given paragraph */
         private void getContinuousTextBlocks(string tagType = null)
         {

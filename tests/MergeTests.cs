@@ -26,6 +26,20 @@ namespace DynamicWordReports.Tests
         }
 
         [Fact]
+        public void SubreportBringsItsLinksAndStyles()
+        {
+            Save("linked.docx", Docx(Styles, "<#link address=\"http://example.com/\" text=\"site\" style=\"Strong\">"));
+            using (var report = Run(Docx("<#subreport template=\"linked.docx\">")))
+            using (var document = Open(report))
+            {
+                var main = document.MainDocumentPart;
+                var hyperlink = main.Document.Body.Descendants<Hyperlink>().Single();
+                Assert.Equal("http://example.com/", main.HyperlinkRelationships.Single(r => r.Id == hyperlink.Id).Uri.ToString());
+                Assert.Contains(main.StyleDefinitionsPart.Styles.Elements<Style>(), style => style.StyleId == "Strong");
+            }
+        }
+
+        [Fact]
         public void LoopWritesTheRowTemplateForEachItem()
         {
             Assert.Equal("Before\nRow 1: a\nRow 2: b\nRow 3: c\nAfter",

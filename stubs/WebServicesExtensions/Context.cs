@@ -16,9 +16,7 @@ namespace SELVANO.VelveTo.WebServicesExtensions
         Dictionary<string, string> getApplicationSettings();
         string getMandatoryApplicationSetting(string name, string description);
         FileStore getFileStore();
-        ExpressionEngine getExpressionEngine();
         SELVANOWebServicesClient getWebServicesClient();
-        Logger getLogger();
     }
 
     public class Logger
