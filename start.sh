@@ -3,6 +3,7 @@
 # nginx in front of fastcgi-mono-server4, which listens on 127.0.0.1:$FASTCGI_PORT.
 # Ctrl+C stops both.
 set -e
+export PATH="$PATH:/usr/sbin"
 cd "$(dirname "$0")"
 PORT=${PORT:-8080}
 FASTCGI_PORT=${FASTCGI_PORT:-$((PORT + 1))}
