@@ -42,9 +42,9 @@ namespace DynamicWordReports.Tests
             return rows;
         }
 
-        static XDocument Chart(string tag)
+        static XDocument Chart(string tag, DataSet rows = null)
         {
-            using (var report = Run(Template(tag), P("rows", Rows())))
+            using (var report = Run(Template(tag), P("rows", rows ?? Rows())))
             using (var document = Open(report))
             {
                 var part = document.MainDocumentPart.ChartParts.SingleOrDefault();
@@ -75,6 +75,16 @@ namespace DynamicWordReports.Tests
             Assert.Equal("South", series.Element(c + "tx").Value);
             Assert.Equal(new[] { "4.5", "6" }, Values(series.Element(c + "val")));
             Assert.Equal("Sales", chart.Descendants(c + "title").Single().Value);
+        }
+
+        [Fact]
+        public void ChartWithDateCategories()
+        {
+            var rows = new DataSet(new[] { "day", "sales" });
+            rows.addRow(new object[] { new System.DateTime(2024, 1, 2), 5 });
+            var categories = Chart("<#chart cctag=\"sales\" data==\"[rows]\">", rows).Descendants(c + "cat").Single();
+            Assert.Equal("m/d/yyyy", categories.Element(c + "numLit").Element(c + "formatCode").Value);
+            Assert.Equal(new[] { "45293" }, Values(categories));
         }
 
         [Fact]

@@ -36,7 +36,8 @@ namespace SELVANO.VelveTo.DynamicWordReports.ChartTool
             chartType.Elements(C.ser).Remove();
             XElement previous = chartType.Elements().LastOrDefault(e => ELEMENTS_BEFORE_SERIES.Contains(e.Name.LocalName));
 
-            for (int s = chartData.SeriesNames.Length - 1; s >= 0; s--)
+            XElement[] allSeries = new XElement[chartData.SeriesNames.Length];
+            for (int s = 0; s < allSeries.Length; s++)
             {
                 XElement categories;
                 if (chartData.CategoryDataType == ChartDataType.DateTime)
@@ -45,18 +46,18 @@ namespace SELVANO.VelveTo.DynamicWordReports.ChartTool
                     categories = new XElement(C.strLit, points(chartData.CategoryNames));
                 string[] values = chartData.Values[s].Select(v => double.IsNaN(v) ? null : v.ToString(CultureInfo.InvariantCulture)).ToArray();
 
-                XElement series = new XElement(C.ser,
+                allSeries[s] = new XElement(C.ser,
                     new XElement(C.idx, new XAttribute("val", s)),
                     new XElement(C.order, new XAttribute("val", s)),
                     new XElement(C.tx, new XElement(C.v, chartData.SeriesNames[s])),
                     new XElement(C.spPr, new XElement(A.solidFill, new XElement(A.schemeClr, new XAttribute("val", "accent" + (s % 6 + 1))))),
                     new XElement(C.cat, categories),
                     new XElement(C.val, new XElement(C.numLit, new XElement(C.formatCode, "General"), points(values))));
-                if (previous == null)
-                    chartType.AddFirst(series);
-                else
-                    previous.AddAfterSelf(series);
             }
+            if (previous == null)
+                chartType.AddFirst(allSeries);
+            else
+                previous.AddAfterSelf(allSeries);
             chartPart.PutXDocument();
         }
 

@@ -50,8 +50,11 @@ namespace SELVANO.VelveTo.ExpressionLanguage
             // + joins text when either side is text
             expression.EvaluateBinary += args =>
             {
-                if (args.BinaryExpression.Type == BinaryExpressionType.Plus && (args.LeftValue() is string || args.RightValue() is string))
-                    args.Result = Convert.ToString(args.LeftValue(), CultureInfo.InvariantCulture) + Convert.ToString(args.RightValue(), CultureInfo.InvariantCulture);
+                if (args.BinaryExpression.Type != BinaryExpressionType.Plus)
+                    return;
+                object left = args.LeftValue(), right = args.RightValue();
+                if (left is string || right is string)
+                    args.Result = Convert.ToString(left, CultureInfo.InvariantCulture) + Convert.ToString(right, CultureInfo.InvariantCulture);
             };
             return expression;
         }
