@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 
 namespace SELVANO.VelveTo.WebServicesExtensions
 {
