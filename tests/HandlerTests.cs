@@ -42,8 +42,10 @@ namespace DynamicWordReports.Tests
                     HttpResponseMessage response = null;
                     for (int i = 0; i < 300 && (response == null || response.StatusCode == HttpStatusCode.BadGateway); i++)
                     {
+                        if (i > 0)
+                            await Task.Delay(500);
                         try { response = await client.GetAsync(url + ".docx&who=Ann"); }
-                        catch (HttpRequestException) { await Task.Delay(500); }
+                        catch (HttpRequestException) { }
                     }
                     Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                     Assert.Equal("application/vnd.openxmlformats-officedocument.wordprocessingml.document", response.Content.Headers.ContentType.MediaType);

@@ -120,9 +120,7 @@ namespace DynamicWordReports.Tests
             using (var report = new WordReport("/main.docx", null, new DataFile(template), null, context))
                 Assert.Equal("main\nHi Al", Text(report));
             Assert.True(context.loadedTemplates.ContainsKey("/sub.docx"));
-            var bytes = (byte[])context.getExpressionEngine().evaluateExpression<object>("dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))", null);
-            using (var document = Open(bytes))
-                Assert.Equal("Hi Bo", document.MainDocumentPart.Document.Body.InnerText);
+            Assert.Equal("A\nHi Bo\nZ", Text(Docx("A", "<#subreport templatedata==\"dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))\">", "Z")));
             Assert.Contains("takes 0 arguments, not 1", Error(() => Run(Docx("<#exp value==\"reportname(1)\">"))));
         }
 

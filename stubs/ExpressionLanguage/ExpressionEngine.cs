@@ -84,8 +84,11 @@ namespace SELVANO.VelveTo.ExpressionLanguage
             evaluated.EvaluateFunction += (name, args) =>
             {
                 Type function = findFunction(name);
-                if (function != null)
-                    args.Result = ((ExpressionFunctionBase)Activator.CreateInstance(function, new FunctionArguments() { data = args.Parameters }, context, variables)).evaluate();
+                if (function == null)
+                    return;
+                object result = ((ExpressionFunctionBase)Activator.CreateInstance(function, new FunctionArguments() { data = args.Parameters }, context, variables)).evaluate();
+                // a function's bytes are the language's file value
+                args.Result = result is byte[] ? new DataFile((byte[])result) : result;
             };
             object value = evaluated.Evaluate();
             if (value == null || value is T)
