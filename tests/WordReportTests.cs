@@ -113,14 +113,14 @@ namespace DynamicWordReports.Tests
         [Fact]
         public void FunctionsOfTheReportWorkThroughTheEngine()
         {
-            Save("sub.docx", Docx("<#parameter inputname=\"who\">Hi <#exp value==\"[who]\">"));
-            var template = Docx("<#var name=\"t\" value==\"reporttemplatedata('/sub.docx')\">",
+            Save("greeting.docx", Docx("<#parameter inputname=\"who\">Hi <#exp value==\"[who]\">"));
+            var template = Docx("<#var name=\"t\" value==\"reporttemplatedata('/greeting.docx')\">",
                 "<#exp value==\"reportname()\">", "<#subreport templatedata==\"[t]\" who=\"Al\">");
             var context = Context();
             using (var report = new WordReport("/main.docx", null, new DataFile(template), null, context))
                 Assert.Equal("main\nHi Al", Text(report));
-            Assert.True(context.loadedTemplates.ContainsKey("/sub.docx"));
-            Assert.Equal("A\nHi Bo\nZ", Text(Docx("A", "<#subreport templatedata==\"dynamicwordreport('/sub.docx', Array('who'), Array('Bo'))\">", "Z")));
+            Assert.True(context.loadedTemplates.ContainsKey("/greeting.docx"));
+            Assert.Equal("A\nHi Bo\nZ", Text(Docx("A", "<#subreport templatedata==\"dynamicwordreport('/greeting.docx', Array('who'), Array('Bo'))\">", "Z")));
             Assert.Contains("takes 0 arguments, not 1", Error(() => Run(Docx("<#exp value==\"reportname(1)\">"))));
         }
 
