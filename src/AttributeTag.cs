@@ -172,7 +172,7 @@ namespace SELVANO.VelveTo.DynamicWordReports {
                 //handle new lines
                 string[] lines = strAttr.Split(new string[] { "\r\n" }, StringSplitOptions.None);
                 if (lines.Length > 0) {
-                    textElement.Text = lines[0];
+                    textElement.Text = QPRWSECommonFunctions.removeInvalidXMLChars(lines[0]);
                 } else {
                     textElement.Text = "";
                 }

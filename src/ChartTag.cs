@@ -35,7 +35,7 @@ namespace SELVANO.VelveTo.DynamicWordReports {
             if (!getParameterAsBoolean(VISIBLE_PARAMETER)) {
                 // Find all metadata
                 SdtElement element = report.document.MainDocumentPart.Document.Body.Descendants<SdtElement>()
-                .Where(r => r.SdtProperties.GetFirstChild<Tag>().Val == ccTag).SingleOrDefault();
+                .Where(r => r.SdtProperties?.GetFirstChild<Tag>()?.Val == ccTag).SingleOrDefault();
                 if (element != null) {
                     // An empty paragraph is appended before the control is removed, so the parent
                     // still has a paragraph if the chart was its only content.
@@ -90,22 +90,22 @@ namespace SELVANO.VelveTo.DynamicWordReports {
                     DateTime dt = (DateTime)data.getCell(col, row);
                     // Date categories are stored as OLE Automation date numbers, which Excel-style
                     // charts read as dates together with format code 14.
-                    res[row] = dt.ToOADate().ToString();
+                    res[row] = dt.ToOADate().ToString(CultureInfo.InvariantCulture);
                 } else
-                    res[row] = data.getCell(col, row).ToString();
+                    res[row] = Convert.ToString(data.getCell(col, row));
             }
             return res;
         }
 
         /// <summary>
-        /// The type is judged from the first row only; with no rows it falls back to String. A null
-        /// in row 0 would throw on GetType.
+        /// The type is judged from the first row only; with no rows, or a null in row 0, it falls
+        /// back to String.
         /// </summary>
         private ChartDataType getCategoryDataType(int categoryColumn, DataSet data) {
             if (data.rowsCount() == 0)
                 return ChartDataType.String;
             object val = data.getCell(categoryColumn, 0);
-            Type t = val.GetType();
+            Type t = val == null ? typeof(String) : val.GetType();
 
             if (t.Equals(typeof(Int32)) || t.Equals(typeof(double)))
                 return ChartDataType.Number;

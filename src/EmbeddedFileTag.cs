@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
@@ -21,6 +22,14 @@ namespace SELVANO.VelveTo.DynamicWordReports
         /// embedded package parts rather than generic embedded objects.
         /// </summary>
         public static  string[] OFFICE_MIME_TYPES_PREFIX = { "application/vnd.openxmlformats-officedocument" };
+        /// <summary>
+        /// OLE program ids of the Office Open XML documents; any other file is embedded as a package.
+        /// </summary>
+        public static Dictionary<string, string> PROG_IDS = new Dictionary<string, string>() {
+            { "application/vnd.openxmlformats-officedocument.wordprocessingml.document", "Word.Document.12" },
+            { "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "Excel.Sheet.12" },
+            { "application/vnd.openxmlformats-officedocument.presentationml.presentation", "PowerPoint.Show.12" }
+        };
         public EmbeddedfileTag(WordReport report, DynamicWordReportsContext context) : base(report, context)
         {
             mandatoryParameters = new string[] { "filedata" };
@@ -66,6 +75,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     imageFormat = image.RawFormat;
                     //The CultureInfo is used so that numbers in this string are written the same way regardless of current user culture.
                     imageStyle = "width:" + Convert.ToString(image.Width, CultureInfo.InvariantCulture).Replace(",", ".") + "px;height:" + Convert.ToString(image.Height, CultureInfo.InvariantCulture).Replace(",", ".") + "px";
+                    image.Dispose();
                 }
                 OpenXmlPart filePart;
                 ImagePart imagePart;
@@ -131,7 +141,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     Shape embedShape = new Shape() { Id = shapeId, Style = imageStyle, Ole = null };
                     ImageData imageData = new ImageData() { Title = "", RelationshipId = relationshipIdImagePart };
                     embedShape.Append(imageData);
-                    OleObject oleObject1 = new OleObject() { Type = OleValues.Embed, ProgId = contentType, ShapeId = shapeId, DrawAspect = OleDrawAspectValues.Icon, ObjectId = QPRWSECommonFunctions.getUniqueXmlItemID(), Id = relationshipId };
+                    OleObject oleObject1 = new OleObject() { Type = OleValues.Embed, ProgId = PROG_IDS.ContainsKey(contentType) ? PROG_IDS[contentType] : "Package", ShapeId = shapeId, DrawAspect = OleDrawAspectValues.Icon, ObjectId = QPRWSECommonFunctions.getUniqueXmlItemID(), Id = relationshipId };
                     embeddedObject.Append(embedShape);
                     embeddedObject.Append(oleObject1);
                     // The embedded object goes into the tag's own run, which stays after the tag
@@ -144,7 +154,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     // replacing.
                     filePart.FeedData(ms);
                 }
-                if (iconData != null)
+                if (iconData != null && iconData.size() > 0)
                 {
                     using (MemoryStream ms = new MemoryStream(iconData.getData()))
                     {

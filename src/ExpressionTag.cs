@@ -21,7 +21,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                 //For every other part create a new one after the previous
                 string[] parts = QPRWSECommonFunctions.convertObjectToString(getParameterAsObject("value"), this.report.dateFormat).Split(new string[] { "\r\n" }, StringSplitOptions.None);
                 if (parts != null && parts.Length > 0)
-                    textElement.Text = parts[0];
+                    textElement.Text = QPRWSECommonFunctions.removeInvalidXMLChars(parts[0]);
                 else
                     textElement.Text = "";
                 DocumentFormat.OpenXml.OpenXmlElement prevElement = this.textElement;
@@ -29,8 +29,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                 for (var i = 1; i< parts.Length; i++)
                 {
                     DocumentFormat.OpenXml.Wordprocessing.Break newlineBreak = new DocumentFormat.OpenXml.Wordprocessing.Break();
-                    // Invalid XML characters are removed from each following part; the first part
-                    // is written as it is.
+                    // Invalid XML characters are removed from each following part, as from the first.
                     DocumentFormat.OpenXml.Wordprocessing.Text textEl = new DocumentFormat.OpenXml.Wordprocessing.Text(QPRWSECommonFunctions.removeInvalidXMLChars(parts[i]));
                     prevElement.InsertAfterSelf(newlineBreak);
                     newlineBreak.InsertAfterSelf(textEl);

@@ -177,6 +177,7 @@ public class LoopTag : TagBase
 
 					loopIndex++;
 				}
+				sourceReport.Dispose();
 			}
 
 			// NOTE: Tags in "sources" are processed when they are added to DocumentBuilder (https://github.com/OfficeDev/Open-Xml-PowerTools/blob/master/OpenXmlPowerTools/DocumentBuilder.cs#L221)

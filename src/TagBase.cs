@@ -154,12 +154,13 @@ namespace SELVANO.VelveTo.DynamicWordReports
         {            
             var visible = getParameterAsBoolean(VISIBLE_PARAMETER);
 
-            // Runs even when the tag stays visible, before any removal, so subclasses still see
-            // the original element.
-            processVisibility();
-
+            // Runs only for a hidden tag, before its removal, so subclasses still see the
+            // original element.
             if (!visible)
+            {
+                processVisibility();
                 removeTag();
+            }
 
             return visible;
         }
@@ -223,9 +224,9 @@ namespace SELVANO.VelveTo.DynamicWordReports
         {   
             // Get the everything to remove starting from the child going upwards
             Run currentRun = (Run)textElement.Parent;
-            // Here the Run is assumed to be a direct child of a Paragraph. A Run inside a
-            // Hyperlink would fail this cast.
-            Paragraph currentParagraph = (Paragraph)currentRun.Parent;
+            // A Run inside a Hyperlink has one extra level between it and the Paragraph.
+            Hyperlink hyperlink = currentRun.Parent as Hyperlink;
+            Paragraph currentParagraph = (Paragraph)((OpenXmlElement)hyperlink ?? currentRun).Parent;
             OpenXmlElement parent = currentParagraph.Parent;
             
             textElement.Remove();
@@ -234,6 +235,8 @@ namespace SELVANO.VelveTo.DynamicWordReports
             // After removing the text element, we can see if the Run or anything after that has only properties left
             if ((currentRun.ChildElements.Count() - (currentRun.Elements<RunProperties>().Count() + currentRun.Elements<LastRenderedPageBreak>().Count())) < 1)
                 currentRun.Remove();
+            if (hyperlink != null && !hyperlink.Elements<Run>().Any())
+                hyperlink.Remove();
 
             // If looking from the other direction. There is more elements than the paragraph itself, so we can do something
             if (parent is Body || (!(parent is Body) && parent.Elements<Paragraph>().Count() > 1))

@@ -299,7 +299,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                             // tag parameters found, replace text
                             tag.tagContents = tagContent.Substring(0, j + 1);
                             int tagEndIndexInBlock = tagStartIndex + j + 1; // tag end index in block
-                            tag.textElement = adjustTextElementForTag(tagStartIndex, tagEndIndexInBlock, nb); // the text element, where the tag is
+                            tag.textElement = adjustTextElementForTag(tagStartIndex, tagEndIndexInBlock, nb, tagType); // the text element, where the tag is
                             // The tag text is cleared before processing, so a tag that produces
                             // nothing leaves an empty element.
                             tag.textElement.Text = "";  // default the tag "output", e.g., no output
@@ -327,7 +327,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
         }
 
         /* Adjust text element (by splitting or merging) for given tag */
-        private Text adjustTextElementForTag(int tagStartInBlock, int tagEndInBlock, int index)
+        private Text adjustTextElementForTag(int tagStartInBlock, int tagEndInBlock, int index, string tagType)
         {
             Text textElement = getTextElementByIndex(tagStartInBlock, index); // text 1
             // split start text if needed
@@ -350,7 +350,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                 }
                 // The element structure changed, so the block lists are rebuilt before later
                 // offsets are read through them.
-                getContinuousTextBlocks();
+                getContinuousTextBlocks(tagType);
             }
             // split previous text if needed
             if (textElement.PreviousSibling() != null && textElement.PreviousSibling() is Text) // previous doesn't exist or it isn't text
@@ -369,7 +369,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     if (i <= 0) element.Remove();
                     i--;
                 }
-                getContinuousTextBlocks();
+                getContinuousTextBlocks(tagType);
             }
             // split end text if needed
             if (!continuousTextBlockSplitPoints[index].Contains(tagEndInBlock))
@@ -390,7 +390,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     lastTextElement.SetAttribute(
                         new DocumentFormat.OpenXml.OpenXmlAttribute("xml:space", "http://www.w3.org/XML/1998/namespace", "preserve"));
                 }
-                getContinuousTextBlocks();
+                getContinuousTextBlocks(tagType);
             }
             // split next text if needed
             if (textElement.NextSibling() != null && textElement.NextSibling() is Text) // next doesn't exist or it isn't text
@@ -403,13 +403,13 @@ namespace SELVANO.VelveTo.DynamicWordReports
                     textElement.NextSibling().Remove();
                     i++;
                 }
-                foreach (OpenXmlElement element in cloneRun.Elements<Text>().ToList())
+                foreach (OpenXmlElement element in cloneRun.Elements<Text>().Reverse().ToList())
                 {
-                    // empty own run if needed
-                    if (i > 0) element.Remove();
+                    // keep the last i texts, the ones that followed the tag
+                    if (i <= 0) element.Remove();
                     i--;
                 }
-                getContinuousTextBlocks();
+                getContinuousTextBlocks(tagType);
             }
             // merge text elements to one text block
             // starting from the end, because the other way getTextElementByIndex starts to mix indexes

@@ -31,6 +31,7 @@ namespace DynamicWordReports.Tests
             main.Document.Body.Append(new SdtBlock("<w:sdt" + NS + "><w:sdtPr><w:tag w:val=\"sales\"/></w:sdtPr><w:sdtContent><w:p><w:r><w:drawing><wp:inline>" +
                 "<wp:extent cx=\"3000000\" cy=\"2000000\"/><wp:docPr id=\"1\" name=\"Chart\"/><a:graphic><a:graphicData uri=\"http://schemas.openxmlformats.org/drawingml/2006/chart\">" +
                 "<c:chart r:id=\"rIdChart\"/></a:graphicData></a:graphic></wp:inline></w:drawing></w:r></w:p></w:sdtContent></w:sdt>"));
+            main.Document.Body.Append(new SdtBlock(new SdtProperties(), new SdtContentBlock(new Paragraph())));
         }, "<#par inputname=\"rows\">" + tag);
 
         static DataSet Rows()
@@ -82,9 +83,19 @@ namespace DynamicWordReports.Tests
         {
             var rows = new DataSet(new[] { "day", "sales" });
             rows.addRow(new object[] { new System.DateTime(2024, 1, 2), 5 });
-            var categories = Chart("<#chart cctag=\"sales\" data==\"[rows]\">", rows).Descendants(c + "cat").Single();
-            Assert.Equal("m/d/yyyy", categories.Element(c + "numLit").Element(c + "formatCode").Value);
-            Assert.Equal(new[] { "45293" }, Values(categories));
+            rows.addRow(new object[] { new System.DateTime(2024, 1, 3, 12, 0, 0), 6 });
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+            try
+            {
+                var categories = Chart("<#chart cctag=\"sales\" data==\"[rows]\">", rows).Descendants(c + "ser").First().Element(c + "cat");
+                Assert.Equal("m/d/yyyy", categories.Element(c + "numLit").Element(c + "formatCode").Value);
+                Assert.Equal(new[] { "45293", "45294.5" }, Values(categories));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -99,7 +110,7 @@ namespace DynamicWordReports.Tests
             Assert.Contains("Chart with tag \"other\" does not exist", Error(() => Run(Template("<#chart cctag=\"other\" data==\"[rows]\">"), P("rows", Rows()))));
             using (var report = Run(Template("<#chart cctag=\"sales\" data==\"[rows]\" visible==\"false\">"), P("rows", Rows())))
             using (var document = Open(report))
-                Assert.Empty(document.MainDocumentPart.Document.Body.Descendants<SdtBlock>());
+                Assert.Null(document.MainDocumentPart.Document.Body.Descendants<SdtBlock>().Single().SdtProperties.GetFirstChild<Tag>());
         }
     }
 }

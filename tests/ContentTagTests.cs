@@ -120,6 +120,7 @@ namespace DynamicWordReports.Tests
                 var main = document.MainDocumentPart;
                 var ole = main.Document.Body.Descendants<DocumentFormat.OpenXml.Vml.Office.OleObject>().Single();
                 Assert.IsType<EmbeddedPackagePart>(main.GetPartById(ole.Id));
+                Assert.Equal("Word.Document.12", ole.ProgId.Value);
                 Assert.Equal(file, Content(main.GetPartById(ole.Id)));
                 var imageData = main.Document.Body.Descendants<DocumentFormat.OpenXml.Vml.ImageData>().Single();
                 Assert.Equal(icon, Content(main.GetPartById(imageData.RelationshipId)));

@@ -73,6 +73,7 @@ namespace DynamicWordReports.Tests
                 Assert.Equal("Heading1", paragraphs[1].ParagraphProperties.ParagraphStyleId.Val.Value);
             }
             Assert.Contains("Style \"nostyle\" was not found", Error(() => Run(Docx(Styles, "<#exp value=\"1\" style=\"nostyle\">"))));
+            Assert.Equal("ab", Text(Docx("<#par inputname=\"c\"><#exp value==\"'a' + [c] + 'b'\">"), P("c", "\u0001")));
         }
 
         [Fact]
@@ -94,10 +95,11 @@ namespace DynamicWordReports.Tests
                     Assert.Null(texts.Single(t => t.Text == "2").Space);
                 }
             }
+            Assert.Equal("1bc", Text(Docx(main => main.Document.Body.Append(new Paragraph(new Run(new Text("<#exp value=\"1\">"), new Text("b"), new Text("c")))))));
         }
 
         [Fact]
-        public void TagInHeaderIsProcessed()
+        public void TagInHeaderOrCommentIsProcessed()
         {
             var template = Docx(main =>
             {
@@ -108,6 +110,10 @@ namespace DynamicWordReports.Tests
             using (var report = new WordReport("/folder/quarterly.docx", null, new DataFile(template), null, Context()))
             using (var document = Open(report))
                 Assert.Equal("Page of quarterly", document.MainDocumentPart.HeaderParts.Single().Header.InnerText);
+            template = Docx(main => main.AddNewPart<WordprocessingCommentsPart>().Comments = new Comments(new Comment(Paragraph("x <#exp value=\"1\"> y")) { Id = "0" }), "body");
+            using (var report = Run(template))
+            using (var document = Open(report))
+                Assert.Equal("x 1 y", document.MainDocumentPart.WordprocessingCommentsPart.Comments.InnerText);
         }
 
         [Fact]
