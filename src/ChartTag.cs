@@ -137,26 +137,21 @@ namespace SELVANO.VelveTo.DynamicWordReports {
         private DataSet getDataSetMock() {
             // Sample data: 3 quarters by 4 series, with one null so the NaN handling is exercised.
             DataSet mock = new DataSet(new string[] { "cat", "Opel", "Volvo", "Toyota", "Peugeot" });
-            List<DataSetRow> rows = new List<DataSetRow>();
             
             object[] row = new object[] { "Q1", 1, 2, 3, 4 };
-            rows.Add(new DataSetRow(row, mock));
             mock.addRow(row);
 
             row = new object[] { "Q2", 5, 6, 7, 8 };
-            rows.Add(new DataSetRow(row, mock));
             mock.addRow(row);
 
             row = new object[] { "Q3", null, 10, 11, 12 };
-            rows.Add(new DataSetRow(row, mock));
             mock.addRow(row);
             return mock;
         }
 
 
         private string[] convertToArrayOfStrings(object obj, String paramName) {
-            string[] res = null;
-            res = new string[ ((DataArray)obj).count()];
+            string[] res = new string[ ((DataArray)obj).count()];
             for (int i = 0; i < res.Length; i++)
                 res[i] = Convert.ToString(((DataArray)obj).getItem(i), CultureInfo.InvariantCulture);
             return res;

@@ -408,7 +408,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
 
             // Null and the empty string both give NaN rather than an error.
             if (parameter == null)
-                return (double)Double.NaN;
+                return Double.NaN;
             else if (parameter is double || parameter is decimal || parameter is int)
             {
                 return Convert.ToDouble(parameter, CultureInfo.InvariantCulture);
@@ -418,7 +418,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
                 var someString = (string)parameter;
 
                 if (someString == "")
-                    return (double)Double.NaN;
+                    return Double.NaN;
 
                 try
                 {

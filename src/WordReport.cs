@@ -55,7 +55,7 @@ namespace SELVANO.VelveTo.DynamicWordReports
             memoryStream = new MemoryStream();
             memoryStream.Write(template, 0, template.Length);
             document = WordprocessingDocument.Open(memoryStream, true);
-            wordFileExtension = document.DocumentType == DocumentFormat.OpenXml.WordprocessingDocumentType.MacroEnabledDocument ? "docm" : "docx";
+            wordFileExtension = document.DocumentType == WordprocessingDocumentType.MacroEnabledDocument ? "docm" : "docx";
 
             inputParameters = parameters ?? new Dictionary<string, object>();
             parametersAndVariables = new Dictionary<string, object>();

@@ -36,13 +36,6 @@ namespace SELVANO.VelveTo.ExpressionLanguage
         public string getColumnName(int column) { return columnNames[column]; }
     }
 
-    public class DataSetRow
-    {
-        public object[] values;
-        public DataSet dataSet;
-        public DataSetRow(object[] values, DataSet dataSet) { this.values = values; this.dataSet = dataSet; }
-    }
-
     public static class StringExtensions
     {
         /// <summary>
