@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 
 namespace DynamicWordReports.Tests
 {
@@ -45,7 +45,7 @@ namespace DynamicWordReports.Tests
 
         static XDocument Chart(string tag, DataSet rows = null)
         {
-            using (var report = Run(Template(tag), P("rows", rows ?? Rows())))
+            using (var report = Run(Template(tag), Parameters("rows", rows ?? Rows())))
             using (var document = Open(report))
             {
                 var part = document.MainDocumentPart.ChartParts.SingleOrDefault();
@@ -107,8 +107,8 @@ namespace DynamicWordReports.Tests
         [Fact]
         public void ChartMissingOrHidden()
         {
-            Assert.Contains("Chart with tag \"other\" does not exist", Error(() => Run(Template("<#chart cctag=\"other\" data==\"[rows]\">"), P("rows", Rows()))));
-            using (var report = Run(Template("<#chart cctag=\"sales\" data==\"[rows]\" visible==\"false\">"), P("rows", Rows())))
+            Assert.Contains("Chart with tag \"other\" does not exist", Error(() => Run(Template("<#chart cctag=\"other\" data==\"[rows]\">"), Parameters("rows", Rows()))));
+            using (var report = Run(Template("<#chart cctag=\"sales\" data==\"[rows]\" visible==\"false\">"), Parameters("rows", Rows())))
             using (var document = Open(report))
                 Assert.Null(document.MainDocumentPart.Document.Body.Descendants<SdtBlock>().Single().SdtProperties.GetFirstChild<Tag>());
         }

@@ -4,7 +4,7 @@ using SELVANO.VelveTo.ExpressionLanguage;
 using System.IO;
 using System.Linq;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 using A = DocumentFormat.OpenXml.Drawing;
 using Color = System.Drawing.Color;
 using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
@@ -49,7 +49,7 @@ namespace DynamicWordReports.Tests
         /// </summary>
         static (DW.Extent[] extents, byte[][] contents) Pictures(string tag, byte[] png, byte[] template = null)
         {
-            using (var report = Run(template ?? Docx("<#par inputname=\"img\">" + tag), P("img", new DataFile(png))))
+            using (var report = Run(template ?? Docx("<#par inputname=\"img\">" + tag), Parameters("img", new DataFile(png))))
             using (var document = Open(report))
             {
                 var main = document.MainDocumentPart;
@@ -103,7 +103,7 @@ namespace DynamicWordReports.Tests
         [Fact]
         public void EmptyImageWritesTheNoImageMessage()
         {
-            Assert.Equal("[No image]", Text(Docx("<#par inputname=\"img\">[<#image imagedata==\"[img]\" noimagemessage=\"No image\">]"), P("img", new DataFile(new byte[0]))));
+            Assert.Equal("[No image]", Text(Docx("<#par inputname=\"img\">[<#image imagedata==\"[img]\" noimagemessage=\"No image\">]"), Parameters("img", new DataFile(new byte[0]))));
         }
 
         const string DOCX = "application/vnd.openxmlformats-officedocument.wordprocessingml.document";
@@ -114,7 +114,7 @@ namespace DynamicWordReports.Tests
             byte[] file = Docx("inner"), icon = Png(32, 32, 96, Color.Green);
             var template = Docx("<#par inputname=\"file\"><#par inputname=\"icon\"><#embeddedfile filedata==\"[file]\" contenttype=\"" + DOCX + "\" icondata==\"[icon]\">",
                 "[<#embeddedfile filedata==\"[empty]\" contenttype=\"" + DOCX + "\"><#par inputname=\"empty\">]");
-            using (var report = Run(template, P("file", new DataFile(file), "icon", new DataFile(icon), "empty", new DataFile(new byte[0]))))
+            using (var report = Run(template, Parameters("file", new DataFile(file), "icon", new DataFile(icon), "empty", new DataFile(new byte[0]))))
             using (var document = Open(report))
             {
                 var main = document.MainDocumentPart;
@@ -143,7 +143,7 @@ namespace DynamicWordReports.Tests
                 main.Document.Body.Append(new Paragraph("<w:p" + NS + "><w:r><w:object><v:shape id=\"s1\" style=\"width:1px;height:1px\"><v:imagedata r:id=\"rIdIcon\"/></v:shape>" +
                     "<o:OLEObject Type=\"Embed\" ProgID=\"Word.Document.12\" ShapeID=\"s1\" DrawAspect=\"Icon\" ObjectID=\"_1\" r:id=\"rIdOle\"/></w:object></w:r></w:p>"));
             }, "<#par inputname=\"file\"><#par inputname=\"icon\"><#embeddedfile filedata==\"[file]\" contenttype=\"" + DOCX + "\" icondata==\"[icon]\" replace=\"true\">");
-            using (var report = Run(template, P("file", new DataFile(file), "icon", new DataFile(icon))))
+            using (var report = Run(template, Parameters("file", new DataFile(file), "icon", new DataFile(icon))))
             using (var document = Open(report))
             {
                 var main = document.MainDocumentPart;

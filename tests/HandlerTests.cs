@@ -6,7 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 
 namespace DynamicWordReports.Tests
 {

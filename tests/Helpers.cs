@@ -17,7 +17,7 @@ namespace DynamicWordReports.Tests
     /// <summary>
     /// Templates made in the tests, a templates folder for them and the reports' text.
     /// </summary>
-    public static class T
+    public static class Templates
     {
         public static readonly string Store = Path.Combine(Path.GetTempPath(), "dwr-tests-" + Guid.NewGuid().ToString("N"));
 
@@ -91,7 +91,7 @@ namespace DynamicWordReports.Tests
                 return Text(report);
         }
 
-        public static Dictionary<string, object> P(params object[] pairs)
+        public static Dictionary<string, object> Parameters(params object[] pairs)
         {
             var parameters = new Dictionary<string, object>();
             for (int i = 0; i < pairs.Length; i += 2)

@@ -5,7 +5,7 @@ using Color = System.Drawing.Color;
 using System.IO;
 using System.Linq;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 
 namespace DynamicWordReports.Tests
 {
@@ -21,7 +21,7 @@ namespace DynamicWordReports.Tests
         public void SubreportPassesTagParametersOrAllParameters()
         {
             Assert.Equal("A\nHi Al\nB", Text(Docx("A", "<#subreport template=\"sub.docx\" who=\"Al\">", "B")));
-            Assert.Equal("Hi Cy", Text(Docx("<#par inputname=\"who\"><#subreport template=\"/sub.docx\" passallparameters=\"true\">"), P("who", "Cy")));
+            Assert.Equal("Hi Cy", Text(Docx("<#par inputname=\"who\"><#subreport template=\"/sub.docx\" passallparameters=\"true\">"), Parameters("who", "Cy")));
             Assert.Contains("template is not defined properly", Error(() => Run(Docx("<#subreport visible=\"true\">"))));
         }
 
@@ -72,7 +72,7 @@ namespace DynamicWordReports.Tests
             rows.addRow(new object[] { "a", 1 });
             rows.addRow(new object[] { "b", 2 });
             Assert.Equal("name / size\na / 1\nb / 2\nEnd",
-                Text(Docx("<#par inputname=\"rows\"><#dataset data==\"[rows]\" headertemplate=\"header.docx\" rowtemplate=\"line.docx\">", "End"), P("rows", rows)));
+                Text(Docx("<#par inputname=\"rows\"><#dataset data==\"[rows]\" headertemplate=\"header.docx\" rowtemplate=\"line.docx\">", "End"), Parameters("rows", rows)));
         }
 
         [Fact]
@@ -80,7 +80,7 @@ namespace DynamicWordReports.Tests
         {
             byte[] png = Png(4, 4, 96, Color.Red);
             Save("picture.docx", Docx("<#par inputname=\"pic\"><#image imagedata==\"[pic]\">"));
-            using (var report = Run(Docx("<#par inputname=\"img\"><#loop list==\"Array('a','b')\" loopparameter=\"item\" template=\"picture.docx\" pic==\"[img]\">"), P("img", new DataFile(png))))
+            using (var report = Run(Docx("<#par inputname=\"img\"><#loop list==\"Array('a','b')\" loopparameter=\"item\" template=\"picture.docx\" pic==\"[img]\">"), Parameters("img", new DataFile(png))))
             using (var document = Open(report))
             {
                 var main = document.MainDocumentPart;

@@ -3,7 +3,7 @@ using SELVANO.VelveTo.DynamicWordReports;
 using System.IO;
 using System.Linq;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 using Color = System.Drawing.Color;
 
 namespace DynamicWordReports.Tests

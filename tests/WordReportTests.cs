@@ -6,7 +6,7 @@ using SELVANO.VelveTo.ExpressionLanguage;
 using System;
 using System.Linq;
 using Xunit;
-using static DynamicWordReports.Tests.T;
+using static DynamicWordReports.Tests.Templates;
 
 namespace DynamicWordReports.Tests
 {
@@ -23,7 +23,7 @@ namespace DynamicWordReports.Tests
         {
             var template = Docx("<#parameter inputname=\"a\"><#par inputname=\"b\" defaultvalue=\"B\" outputname=\"c\"><#parameter inputname=\"n\" datatype=\"integer\">",
                 "<#exp value==\"[a] + '/' + [c] + '/' + ([n] + 1)\">");
-            Assert.Equal("A/B/42", Text(template, P("a", "A", "n", "41")));
+            Assert.Equal("A/B/42", Text(template, Parameters("a", "A", "n", "41")));
         }
 
         [Fact]
@@ -31,8 +31,8 @@ namespace DynamicWordReports.Tests
         {
             Assert.Contains("Parameter \"a\" is not provided", Error(() => Run(Docx("<#parameter inputname=\"a\">"))));
             Assert.Contains("provided value is not valid. Too small",
-                Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\" validation=\"value > 5\" validationmessage=\"Too small\">"), P("a", "3"))));
-            Assert.Contains("can not be converted to integer", Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\">"), P("a", "x"))));
+                Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\" validation=\"value > 5\" validationmessage=\"Too small\">"), Parameters("a", "3"))));
+            Assert.Contains("can not be converted to integer", Error(() => Run(Docx("<#parameter inputname=\"a\" datatype=\"integer\">"), Parameters("a", "x"))));
         }
 
         [Fact]
@@ -48,7 +48,7 @@ namespace DynamicWordReports.Tests
         {
             var template = Docx("<#par inputname=\"d\"><#reportsettings name=\"Sales: 2024\" dateformat=\"dd.MM.yyyy\" updatefields=\"true\" contentdispositiontype=\"inline\">",
                 "<#exp value==\"[d]\">");
-            using (var report = Run(template, P("d", new DateTime(2024, 3, 5))))
+            using (var report = Run(template, Parameters("d", new DateTime(2024, 3, 5))))
             {
                 Assert.Equal("Sales 2024", report.reportName);
                 Assert.Equal("inline", report.contentDispositionType);
@@ -62,7 +62,7 @@ namespace DynamicWordReports.Tests
         [Fact]
         public void ExpressionWritesValueLineBreaksAndStyle()
         {
-            using (var report = Run(Docx(Styles, "<#par inputname=\"nl\"><#exp value==\"'a' + [nl] + 'b'\" style=\"strong\">", "<#expression value=\"T\" style=\"Heading 1\">"), P("nl", "\r\n")))
+            using (var report = Run(Docx(Styles, "<#par inputname=\"nl\"><#exp value==\"'a' + [nl] + 'b'\" style=\"strong\">", "<#expression value=\"T\" style=\"Heading 1\">"), Parameters("nl", "\r\n")))
             using (var document = Open(report))
             {
                 var paragraphs = document.MainDocumentPart.Document.Body.Elements<Paragraph>().ToList();
@@ -73,7 +73,7 @@ namespace DynamicWordReports.Tests
                 Assert.Equal("Heading1", paragraphs[1].ParagraphProperties.ParagraphStyleId.Val.Value);
             }
             Assert.Contains("Style \"nostyle\" was not found", Error(() => Run(Docx(Styles, "<#exp value=\"1\" style=\"nostyle\">"))));
-            Assert.Equal("ab", Text(Docx("<#par inputname=\"c\"><#exp value==\"'a' + [c] + 'b'\">"), P("c", "\u0001")));
+            Assert.Equal("ab", Text(Docx("<#par inputname=\"c\"><#exp value==\"'a' + [c] + 'b'\">"), Parameters("c", "\u0001")));
         }
 
         [Fact]
